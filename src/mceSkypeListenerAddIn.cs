@@ -60,7 +60,7 @@ namespace MediaCenter.mceSkypeListener.AddIn
 
         void IAddInModule.Initialize(System.Collections.IDictionary dictAppInfo, System.Collections.IDictionary dictEntryPoint)
         {
-            int ret = CreateMutex(IntPtr.Zero, true, "mcePhoneListenerMUTEX");
+            CreateMutex(IntPtr.Zero, true, "mcePhoneListenerMUTEX");
             htVoiceMailStates = new Hashtable();
             htCallStates = new Hashtable();
         }
@@ -103,7 +103,7 @@ namespace MediaCenter.mceSkypeListener.AddIn
 
             /* SKYPE FUNCTION HOOKING */
             IntPtr HandleofTarget = FindWindow("tSkMainForm.UnicodeClass", null);
-            IntPtr oldptr = StartHook(HandleofTarget, (IntPtr)0);
+            StartHook(HandleofTarget, IntPtr.Zero);
 
             // InfoOnStart is off unless set to "1". ShowIncoming and ShowVoicemails are on unless
             // set to something other than "1".
@@ -283,7 +283,7 @@ namespace MediaCenter.mceSkypeListener.AddIn
         {
             object[] buttons = { (int)DialogResult.OK };
 
-            int result = mAddinHost.HostControl.Dialog(text, caption, buttons, 10, true, null, null);
+            mAddinHost.HostControl.Dialog(text, caption, buttons, 10, true, null, null);
         }
 
         /// <summary>
