@@ -22,7 +22,7 @@ namespace mcePhone
 
         // The folder that holds this library, its translations and pictures.
         private readonly string sDir = Path.GetDirectoryName(typeof(WebLib).Assembly.Location);
-        private readonly Dictionary<string, string> htTranslations = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> dictTranslations = new Dictionary<string, string>();
 
         public void Init(bool blnListener, bool blnLog)
         {
@@ -44,7 +44,7 @@ namespace mcePhone
                 {
                     string[] parts = sLine.Split('\t');
                     if (parts.Length == 2)
-                        htTranslations[parts[0]] = parts[1];
+                        dictTranslations[parts[0]] = parts[1];
                 }
             SkypeObject.Attach();
         }
@@ -52,7 +52,7 @@ namespace mcePhone
         public string getTranslation(string sNative)
         {
             string sTranslation;
-            return htTranslations.TryGetValue(sNative, out sTranslation) ? sTranslation : sNative;
+            return dictTranslations.TryGetValue(sNative, out sTranslation) ? sTranslation : sNative;
         }
 
         // The contact's picture web\images\<handle>.png, or the add-in's own where there is none.

@@ -97,40 +97,40 @@ namespace CBSkypeLib
         // Applies one line; true where it was a status line. Only lines read after attaching raise events.
         private bool Read(string line, bool raise)
         {
-            string[] w = line.Split(new[] { ' ' }, 6, StringSplitOptions.RemoveEmptyEntries);
+            string[] words = line.Split(new[] { ' ' }, 6, StringSplitOptions.RemoveEmptyEntries);
             Call call = null;
             VoiceMail vm = null;
             try
             {
-                if (w[0] == "status" && w.Length == 2)
+                if (words[0] == "status" && words.Length == 2)
                 {
-                    CurrentUserStatus = (SkypeOnlineStatus)Enum.Parse(typeof(SkypeOnlineStatus), "ols" + w[1]);
+                    CurrentUserStatus = (SkypeOnlineStatus)Enum.Parse(typeof(SkypeOnlineStatus), "ols" + words[1]);
                     return true;
                 }
-                int id = int.Parse(w[1]);
-                if (w[0] == "call" && w.Length == 6)
+                int id = int.Parse(words[1]);
+                if (words[0] == "call" && words.Length == 6)
                 {
-                    SkypeCallType type = (SkypeCallType)Enum.Parse(typeof(SkypeCallType), "clt" + w[2]);
-                    SkypeCallProgress status = (SkypeCallProgress)Enum.Parse(typeof(SkypeCallProgress), "cps" + w[3]);
+                    SkypeCallType type = (SkypeCallType)Enum.Parse(typeof(SkypeCallType), "clt" + words[2]);
+                    SkypeCallProgress status = (SkypeCallProgress)Enum.Parse(typeof(SkypeCallProgress), "cps" + words[3]);
                     call = GetCallByID(id);
                     if (call == null)
                         calls.Add(call = new Call { CallID = id, output = output });
                     call.Type = type;
                     call.status = status;
-                    call.PartnerHandle = w[4];
-                    call.PartnerDisplayname = w[5];
+                    call.PartnerHandle = words[4];
+                    call.PartnerDisplayname = words[5];
                 }
-                else if (w[0] == "voicemail" && w.Length == 6)
+                else if (words[0] == "voicemail" && words.Length == 6)
                 {
-                    SkypeVoiceMailType type = (SkypeVoiceMailType)Enum.Parse(typeof(SkypeVoiceMailType), "vmt" + w[2]);
-                    SkypeVoiceMailStatus status = (SkypeVoiceMailStatus)Enum.Parse(typeof(SkypeVoiceMailStatus), "vms" + w[3]);
+                    SkypeVoiceMailType type = (SkypeVoiceMailType)Enum.Parse(typeof(SkypeVoiceMailType), "vmt" + words[2]);
+                    SkypeVoiceMailStatus status = (SkypeVoiceMailStatus)Enum.Parse(typeof(SkypeVoiceMailStatus), "vms" + words[3]);
                     vm = VoiceMails.Find(v => v.VoiceMailID == id);
                     if (vm == null)
                         VoiceMails.Add(vm = new VoiceMail { VoiceMailID = id });
                     vm.Type = type;
                     vm.Status = status;
-                    vm.PartnerHandle = w[4];
-                    vm.PartnerDisplayname = w[5];
+                    vm.PartnerHandle = words[4];
+                    vm.PartnerDisplayname = words[5];
                 }
                 else
                     throw new FormatException();
